@@ -75,7 +75,7 @@ public class Solution
     }
 
     /// <summary>
-    /// Returns the ref folder for the given version in the highest-sorted pack version directory,
+    /// Returns the ref folder for the given version in the highest pack version directory,
     /// or null when the pack or that version is absent.
     /// </summary>
     static string? LocateFramework(string framework, string version)
@@ -101,7 +101,9 @@ public class Solution
         {
             return null;
         }
-        var dirs = Directory.GetDirectories(path, "*.*", SearchOption.TopDirectoryOnly);
+        // Version folders are ordered as versions, so 8.0.10 ranks above 8.0.2; a name that is no
+        // version, such as a preview's, ranks lowest.
+        var dirs = Directory.GetDirectories(path, "*.*", SearchOption.TopDirectoryOnly).OrderByDescending(d => Version.TryParse(Path.GetFileName(d), out Version? v) ? v : null);
         List<string> dlls = new List<string>();
         foreach (var dir in dirs)
         {
@@ -111,9 +113,7 @@ public class Solution
                 dlls.Add(p);
             }
         }
-        // Ordering is by string, so "8.0.10" ranks above "8.0.2" but "9.0.0" would rank below
-        // "10.0.0".
-        return dlls.OrderByDescending(r => r).FirstOrDefault()?.ToString();
+        return dlls.FirstOrDefault()?.ToString();
     }
 
     /// <summary>

@@ -165,6 +165,32 @@ public class SolutionTests : IDisposable
         Assert.Empty(missing.Dependencies);
     }
 
+    [Fact]
+    public void SdkPackIsTakenFromTheHighestVersion()
+    {
+        string current = Directory.GetCurrentDirectory();
+        Directory.SetCurrentDirectory(root);
+        try
+        {
+            string pack = "C:\\Program Files\\dotnet\\packs\\Microsoft.NETCore.App.Ref";
+            foreach (string version in new[] { "8.0.2", "8.0.9", "8.0.10" })
+            {
+                Directory.CreateDirectory(In(pack, version));
+                Write(Path.Combine(pack, version + "\\ref\\net8.0", version + ".dll"));
+            }
+            string project = Write("App.csproj", "<Project Sdk=\"Microsoft.NET.Sdk\"><PropertyGroup><TargetFramework>net8.0</TargetFramework></PropertyGroup></Project>");
+
+            List<string> paths = Solution.LoadPaths(new Solution(project));
+
+            Assert.Contains(paths, p => p.EndsWith("8.0.10.dll"));
+            Assert.DoesNotContain(paths, p => p.EndsWith("8.0.2.dll") || p.EndsWith("8.0.9.dll"));
+        }
+        finally
+        {
+            Directory.SetCurrentDirectory(current);
+        }
+    }
+
     public void Dispose()
     {
         Directory.Delete(root, true);
