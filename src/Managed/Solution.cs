@@ -86,12 +86,13 @@ public class Solution
         {
             case "Microsoft.NET.Sdk.Web":
             case "Microsoft.NET.Sdk.BlazorWebAssembly":
+            case "Microsoft.AspNetCore.App":
                 pack = "Microsoft.AspNetCore.App.Ref";
                 break;
             case "Microsoft.NET.Sdk":
                 pack = "Microsoft.NETCore.App.Ref";
                 break;
-            // Unrecognised SDK names fall back to the core reference pack.
+            // Unrecognised SDK and framework names fall back to the core reference pack.
             default:
                 pack = "Microsoft.NETCore.App.Ref";
                 break;

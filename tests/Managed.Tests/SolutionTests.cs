@@ -178,12 +178,17 @@ public class SolutionTests : IDisposable
                 Directory.CreateDirectory(In(pack, version));
                 Write(Path.Combine(pack, version + "\\ref\\net8.0", version + ".dll"));
             }
-            string project = Write("App.csproj", "<Project Sdk=\"Microsoft.NET.Sdk\"><PropertyGroup><TargetFramework>net8.0</TargetFramework></PropertyGroup></Project>");
+            string web = "C:\\Program Files\\dotnet\\packs\\Microsoft.AspNetCore.App.Ref";
+            Directory.CreateDirectory(In(web, "8.0.0"));
+            Write(Path.Combine(web, "8.0.0\\ref\\net8.0", "AspNet.dll"));
+            string project = Write("App.csproj", "<Project Sdk=\"Microsoft.NET.Sdk\"><PropertyGroup><TargetFramework>net8.0</TargetFramework></PropertyGroup>"
+                + "<ItemGroup><FrameworkReference Include=\"Microsoft.AspNetCore.App\" /></ItemGroup></Project>");
 
             List<string> paths = Solution.LoadPaths(new Solution(project));
 
             Assert.Contains(paths, p => p.EndsWith("8.0.10.dll"));
             Assert.DoesNotContain(paths, p => p.EndsWith("8.0.2.dll") || p.EndsWith("8.0.9.dll"));
+            Assert.Contains(paths, p => p.EndsWith("AspNet.dll"));
         }
         finally
         {
