@@ -39,8 +39,7 @@ public class Solution
             {
                 // Group 1 takes the first quoted value after "Project(...) =" as the name, group 2
                 // the second as the path relative to the solution folder.
-                string reg = @"Project\(.*\)[ \t]*=[ \t]*\""(.*?)\"", \""(.*?)\""";
-                Regex regex = new Regex(reg);
+                Regex regex = new Regex(@"Project\(.*\)[ \t]*=[ \t]*\""(.*?)\"", \""(.*?)\""");
                 string[] lines = File.ReadAllLines(fileName);
                 foreach (string line in lines)
                 {
@@ -113,7 +112,7 @@ public class Solution
                 dlls.Add(p);
             }
         }
-        return dlls.FirstOrDefault()?.ToString();
+        return dlls.FirstOrDefault();
     }
 
     /// <summary>
@@ -221,6 +220,6 @@ public class Solution
         }
         // Distinct drops exact duplicate paths only; files of the same name in different folders
         // all remain.
-        return paths.Select(x => x).Distinct().ToList();
+        return paths.Distinct().ToList();
     }
 }
