@@ -103,16 +103,16 @@ public class Solution
         // Version folders are ordered as versions, so 8.0.10 ranks above 8.0.2; a name that is no
         // version, such as a preview's, ranks lowest.
         var dirs = Directory.GetDirectories(path, "*.*", SearchOption.TopDirectoryOnly).OrderByDescending(d => Version.TryParse(Path.GetFileName(d), out Version? v) ? v : null);
-        List<string> dlls = new List<string>();
+        List<string> refFolders = new List<string>();
         foreach (var dir in dirs)
         {
             string p = string.Format("{0}\\ref\\{1}", dir, version);
             if (Directory.Exists(p))
             {
-                dlls.Add(p);
+                refFolders.Add(p);
             }
         }
-        return dlls.FirstOrDefault();
+        return refFolders.FirstOrDefault();
     }
 
     /// <summary>
@@ -122,7 +122,7 @@ public class Solution
     {
         // Keys are framework or SDK name plus target framework, so each pack is scanned at most
         // once per framework across all projects.
-        Dictionary<string, bool> d = new Dictionary<string, bool>();
+        Dictionary<string, bool> scanned = new Dictionary<string, bool>();
 
         if (runtimeAssemblies == null)
         {
@@ -185,7 +185,7 @@ public class Solution
                         // A null f here still throws on f.Name, since ToString on null gives an
                         // empty string.
                         string fname = f?.ToString() + p.Info.TargetFramework;
-                        if (!d.ContainsKey(fname) && f.Name != null)
+                        if (!scanned.ContainsKey(fname) && f.Name != null)
                         {
                             string? path2 = LocateFramework(f.Name, p.Info.TargetFramework);
                             if (!string.IsNullOrWhiteSpace(path2))
@@ -195,7 +195,7 @@ public class Solution
                             }
                             // The key is recorded even when no pack was found, so a missing pack
                             // is not searched for again.
-                            d.Add(fname, true);
+                            scanned.Add(fname, true);
                         }
                     }
 
@@ -205,14 +205,14 @@ public class Solution
                     if (!string.IsNullOrWhiteSpace(p.Info.SDK))
                     {
                         string name = p.Info.SDK + p.Info.TargetFramework;
-                        if (!d.ContainsKey(name))
+                        if (!scanned.ContainsKey(name))
                         {
                             string? path2 = LocateFramework(p.Info.SDK, p.Info.TargetFramework);
                             if (!string.IsNullOrWhiteSpace(path2))
                             {
                                 paths.AddRange(Directory.GetFiles(path2, "*.dll"));
                             }
-                            d.Add(name, true);
+                            scanned.Add(name, true);
                         }
                     }
                 }
